@@ -208,6 +208,8 @@ Version: 0.1");
 
 	static void Main()
 	{
+		showInfo();
+
 		// The entries are ordered as search/replace pairs; replacer depends on this pairing.
 		string[] arrayNames = new string[]	{ "fontmap_s", "fontmap_r", "texture_s", "texture_r", 
 											  "fontmap_old_s", "fontmap_old_r", "texture_old_s", "texture_old_r" };
@@ -227,7 +229,7 @@ Version: 0.1");
 
 		if (!File.Exists(fileName))
 		{
-			fileName = "DungeonoftheEndless_Data\\sharedassets3.assets";
+			fileName = Path.Combine("DungeonoftheEndless_Data", "sharedassets3.assets");
 			
 			if (!File.Exists(fileName))
 			{
