@@ -59,7 +59,7 @@ Version: 0.1");
 
 		using (FileStream file = new FileStream(outputFile, FileMode.Open, FileAccess.ReadWrite))
 		{
-			long length = (long)file.Length;
+			long length = file.Length;
     		long cnt = 0;
 
     		Console.Write("Searching: 0%");
@@ -189,10 +189,8 @@ Version: 0.1");
 					{
 						// The write is clamped to the file end. A replacement shorter than its
 						// search pattern leaves the trailing original bytes unchanged.
-						long l = Math.Min((long)replacement.Length, (long)(length - position));
-
 						file.Position = position;
-						file.Write(replacement, 0, (int)l);
+						file.Write(replacement, 0, (int)Math.Min(replacement.Length, length - position));
 						
 						Console.Write("\rReplacing: {0}%  ", 100 * (++replCount) / count);
 					}
