@@ -38,13 +38,13 @@ Version: 0.1");
 	}
 
 	/// <summary>
-	/// names holds search/replace pairs: even indices are patterns and odd indices are their
+	/// pairs holds the search/replace data: even indices are patterns and odd indices are their
 	/// replacements. The file is edited in place.
 	/// </summary>
-	public static bool replacer(byte[][] names, string outputFile)
+	public static bool replacer(byte[][] pairs, string outputFile)
 	{
 		//Create search list
-		int matcherCount = names.Length / 2;
+		int matcherCount = pairs.Length / 2;
 
 		List<long[]>[] matchers = new List<long[]>[matcherCount];
 		List<long>[] pos = new List<long>[matcherCount];
@@ -52,7 +52,7 @@ Version: 0.1");
 
 		for (int i = 0; i < matcherCount; i++)
 		{
-			patterns[i] = names[i*2];
+			patterns[i] = pairs[i*2];
 		}
 
 	    byte[] buffer = new byte[bufferSize];
@@ -183,7 +183,7 @@ Version: 0.1");
 				//Check pattern matches
 				if (pos[i] != null)
 				{
-					byte[] replacement = names[i*2 + 1];
+					byte[] replacement = pairs[i*2 + 1];
 
 					foreach(long position in pos[i])
 					{

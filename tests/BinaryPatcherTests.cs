@@ -25,13 +25,13 @@ public class BinaryPatcherTests
 		return buffer;
 	}
 
-	static byte[] run(byte[][] names, string content, out bool result)
+	static byte[] run(byte[][] pairs, string content, out bool result)
 	{
 		string fileName = Path.GetTempFileName();
 		try
 		{
 			File.WriteAllBytes(fileName, Encoding.ASCII.GetBytes(content));
-			result = BinaryPatcher.replacer(names, fileName);
+			result = BinaryPatcher.replacer(pairs, fileName);
 			return File.ReadAllBytes(fileName);
 		}
 		finally
@@ -40,9 +40,9 @@ public class BinaryPatcherTests
 		}
 	}
 
-	static void assertPatched(byte[][] names, string content, string expected)
+	static void assertPatched(byte[][] pairs, string content, string expected)
 	{
-		byte[] output = run(names, content, out bool result);
+		byte[] output = run(pairs, content, out bool result);
 		Assert.True(result);
 		Assert.Equal(expected, Encoding.ASCII.GetString(output));
 	}
@@ -62,9 +62,9 @@ public class BinaryPatcherTests
 	[Fact]
 	public void UnpatchWritesOriginalsBack()
 	{
-		byte[][] names = resources();
-		Array.Reverse(names);
-		assertPatched(names, "head fontmap_r mid texture_r tail", "head fontmap_s mid texture_s tail");
+		byte[][] pairs = resources();
+		Array.Reverse(pairs);
+		assertPatched(pairs, "head fontmap_r mid texture_r tail", "head fontmap_s mid texture_s tail");
 	}
 
 	[Fact]
