@@ -76,11 +76,11 @@ Version: 0.1");
 							// This is the number of pattern bytes still to be matched at the start
 							// of the next buffer.
 							int len = patterns[c].Length - (int)matchers[c][m][0];
-			                int bef = Math.Min(len, chars);
+			                int inBuffer = Math.Min(len, chars);
 
-			                if (safeCompare(buffer, patterns[c], (int)matchers[c][m][0], bef))
+			                if (safeCompare(buffer, patterns[c], (int)matchers[c][m][0], inBuffer))
 			                {
-			                    if (bef == len)
+			                    if (inBuffer == len)
 			                    {
 			                        if (pos[c] == null)
 			                            pos[c] = new List<long>();
